@@ -42,7 +42,7 @@ namespace TallySync.Tests
                 tty, Path.Combine(Folders.Bin, "Modem.exe"), server.Port)) { UseShellExecute = false });
             Folders.WaitUntil(() => File.Exists(tty));
 
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Folders.Bin, "TallySync.exe") + " " + config) { UseShellExecute = false };
+            ProcessStartInfo start = Folders.Mono("TallySync.exe", config);
             start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Folders.Bin, "modemlines.so");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process tallySync = Process.Start(start))

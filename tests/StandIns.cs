@@ -22,7 +22,7 @@ namespace TallySync.Tests
 
         public WebServiceStandIn()
         {
-            process = Folders.Mono("WebService.exe", String.Join(" ", Port, Store, Login, Password));
+            process = Process.Start(Folders.Mono("WebService.exe", String.Join(" ", Port, Store, Login, Password)));
             Folders.WaitUntil(() =>
             {
                 try
@@ -64,9 +64,10 @@ namespace TallySync.Tests
             return port;
         }
 
-        public static Process Mono(String exe, String arguments)
+        /// <summary>How a user starts one of the built programs: mono program.exe arguments.</summary>
+        public static ProcessStartInfo Mono(String exe, String arguments)
         {
-            return Process.Start(new ProcessStartInfo("mono", Path.Combine(Bin, exe) + " " + arguments) { UseShellExecute = false });
+            return new ProcessStartInfo("mono", Path.Combine(Bin, exe) + " " + arguments) { UseShellExecute = false };
         }
 
         public static void WaitUntil(Func<bool> ready)

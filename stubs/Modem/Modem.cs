@@ -48,9 +48,10 @@ namespace TallySync.Stubs
                     // A command runs from its "AT" to the CR; bytes before it, such as "+++", are dropped.
                     String command = text.ToString();
                     text.Length = 0;
-                    if (command.IndexOf("AT") < 0)
+                    int at = command.IndexOf("AT");
+                    if (at < 0)
                         continue;
-                    Command(command.Substring(command.IndexOf("AT")));
+                    Command(command.Substring(at));
                     if (pump != null && pump.IsAlive)
                     {
                         ToServer(buffer, i + 1, n - i - 1);

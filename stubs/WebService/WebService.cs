@@ -95,11 +95,12 @@ namespace TallySync.Stubs
             else
             {
                 byte[] data = Latin1.GetBytes(fields["data"]);
+                bool append = fields.ContainsKey("size");
                 String target = Path.Combine(dest, fileName.Substring(fileName.LastIndexOfAny(new char[] { '/', '\\' }) + 1));
-                using (FileStream fs = new FileStream(target, fields.ContainsKey("size") ? FileMode.OpenOrCreate : FileMode.Create))
+                using (FileStream fs = new FileStream(target, append ? FileMode.OpenOrCreate : FileMode.Create))
                 {
                     // An append ends the file at size bytes, its new bytes written just before that.
-                    long size = fields.ContainsKey("size") ? Convert.ToInt64(fields["size"]) : data.Length;
+                    long size = append ? Convert.ToInt64(fields["size"]) : data.Length;
                     fs.SetLength(size);
                     fs.Seek(size - data.Length, SeekOrigin.Begin);
                     fs.Write(data, 0, data.Length);

@@ -63,11 +63,11 @@ namespace TallySync
                     return;
                 }
             }
-			files = info.GetFileSystemInfos();
-			Array.Sort(files, dc);
-			_connection=new ConnectionManager(config);
 			try
 			{
+			    files = info.GetFileSystemInfos();
+			    Array.Sort(files, dc);
+			    _connection=new ConnectionManager(config);
 			    for (int i = 0; i < files.Length; i++)
 			    {
 			        if ((files[i].Attributes & FileAttributes.Directory) != FileAttributes.Directory)
@@ -178,10 +178,11 @@ namespace TallySync
 				res=new byte[bytecount];
 			else
 				return res;
-			FileStream f=File.Open(filename, FileMode.Open, FileAccess.Read);
-			f.Seek(start, SeekOrigin.Begin);
-			f.Read(res, 0, (int)bytecount);
-			f.Close();
+			using (FileStream f=File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				f.Seek(start, SeekOrigin.Begin);
+				Array.Resize(ref res, f.Read(res, 0, (int)bytecount));
+			}
 			return res;
 		}
 		//----------------------------------------
@@ -199,11 +200,12 @@ namespace TallySync
 		{
 			long r=0;
 			string tlsfilename = config.LocalDataPath + Path.GetFileName(FileName) + ".tls";
-			if (File.Exists(tlsfilename))
+			if (File.Exists(tlsfilename) && new FileInfo(tlsfilename).Length >= sizeof(Int64))
 			{
-				BinaryReader b=new BinaryReader(File.Open(tlsfilename, FileMode.Open));
-				r=b.ReadInt64();
-				b.Close();
+				using (BinaryReader b=new BinaryReader(File.Open(tlsfilename, FileMode.Open)))
+				{
+					r=b.ReadInt64();
+				}
 			}
 			else
 			{

@@ -62,8 +62,9 @@ namespace TallySync
                 {
                     Directory.CreateDirectory(config.LocalDataPath);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    EventLog.Log(LogLevel.ERROR, LogMessageOwner, "Exception: " + ex.Message);
                     return;
                 }
             }       
@@ -153,11 +154,12 @@ namespace TallySync
         {
             long r = 0;
             string filename = config.LocalDataPath + "lastfiletime.tlu";
-            if (File.Exists(filename))
+            if (File.Exists(filename) && new FileInfo(filename).Length >= sizeof(long))
             {
-                BinaryReader b = new BinaryReader(File.Open(filename, FileMode.Open));
-                r = b.ReadInt64();
-                b.Close();
+                using (BinaryReader b = new BinaryReader(File.Open(filename, FileMode.Open)))
+                {
+                    r = b.ReadInt64();
+                }
             }
             else
             {

@@ -195,7 +195,7 @@ namespace TallySync
                     if (_isAttached && !attached)
                     {
                         EventLog.Log(LogLevel.DEBUG, "Telit.cs", "Modem was un-attached. Possible power loss at modem?");
-                        Attach();
+                        _isAttached = Attach();
                     }
                     else if (!_isAttached & attached)
                     {
@@ -385,7 +385,7 @@ namespace TallySync
                         port.Write(sbHttpHeader.ToString());
                         port.Write(b, 0, b.Length);
                         port.Write(upContentFooter);
-                        count += sbHttpHeader.Length;
+                        count += sbHttpHeader.Length + b.Length + upContentFooter.Length;
                         
                         string sValue = "";
                         int retry = 5;
@@ -519,7 +519,7 @@ namespace TallySync
                         port.Write(sbHttpHeader.ToString());
                         port.Write(b, 0, b.Length);
                         port.Write(upContentFooter);
-                        count += sbHttpHeader.Length;
+                        count += sbHttpHeader.Length + b.Length + upContentFooter.Length;
                         
                         string sValue = "";
                         try
@@ -804,6 +804,10 @@ namespace TallySync
                             {
                                 EventLog.Log(LogLevel.DEBUG, "Telit.cs", "No more data available from server");
                                 port.ReadTimeout = sessionTimeout;
+                            }
+                            catch (Exception ex)
+                            {
+                                EventLog.Log(LogLevel.DEBUG, "Telit.cs", "Download - " + ex.Message);
                             }
                             finally
                             {

@@ -57,15 +57,16 @@ internal class Uploader{
         	EventLog.Log(LogLevel.DEBUG, LogMessageOwner, "Creating Directory: "+config.LocalDataPath);
         	try {
         	    Directory.CreateDirectory(config.LocalDataPath);
-        	} catch (Exception) {
+        	} catch (Exception ex) {
+        		EventLog.Log(LogLevel.ERROR, LogMessageOwner, "Exception: " + ex.Message);
         		return;
         	}
         }
+        try {
         FileSystemInfo[] files = d.GetFileSystemInfos();
         Array.Sort( files, dateSortr );
         
         _connection = new ConnectionManager(config);
-        try {
 		for (int i = 0; i < files.Length; i++) {
 			if ((files[i].Attributes & FileAttributes.Directory) != FileAttributes.Directory) {
 				// Ticks are compared in UTC, so a change of local time zone does not trigger
@@ -182,10 +183,11 @@ internal class Uploader{
 			data = new Byte[length];
 		else
 			return data;
-		FileStream stream = File.Open(filename, FileMode.Open, FileAccess.Read);
-		stream.Seek(start, SeekOrigin.Begin);
-		stream.Read(data, 0, (int)length);
-		stream.Close();
+		using (FileStream stream = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+			stream.Seek(start, SeekOrigin.Begin);
+			// A file that shrank since its length was taken yields fewer bytes, so the send fails.
+			Array.Resize(ref data, stream.Read(data, 0, (int)length));
+		}
 		return data;
 	}
 	
@@ -201,10 +203,11 @@ internal class Uploader{
 	private long GetTLT(String FileName) {
 		long ticks = 0;
 		string tltfile = config.LocalDataPath + Path.GetFileName(FileName) + ".tlt";
-		if (File.Exists(tltfile)) {
-			BinaryReader tlt = new BinaryReader(File.Open(tltfile, FileMode.Open));
-			ticks = tlt.ReadInt64();
-			tlt.Close();
+		// A record cut short, for example by an interrupted write, is made again like a missing one.
+		if (File.Exists(tltfile) && new FileInfo(tltfile).Length >= sizeof(long)) {
+			using (BinaryReader tlt = new BinaryReader(File.Open(tltfile, FileMode.Open))) {
+				ticks = tlt.ReadInt64();
+			}
 		} else {
 			ticks = CreateTLT(tltfile);
 		}

@@ -66,8 +66,10 @@ namespace TallySync.Tests
             Sync(pair);
             Assert.Empty(Directory.GetFiles(Path.Combine(server.Store, remote)));
 
+            // A file that its writer holds open is read all the same.
             Write(Path.Combine(local, "a.txt"), "alpha again", 0);
-            Sync(pair);
+            using (new FileStream(Path.Combine(local, "a.txt"), FileMode.Append, FileAccess.Write, FileShare.Read))
+                Sync(pair);
             Assert.Equal("alpha again", File.ReadAllText(ServerFile("a.txt")));
             Assert.False(File.Exists(ServerFile("b.txt")));
         }
@@ -83,8 +85,12 @@ namespace TallySync.Tests
 
             // The server's copy is marked, so a whole resend would show.
             File.WriteAllText(ServerFile("tally.log"), "XXXXXXXXXX");
-            File.AppendAllText(file, "abcde");
-            Sync(pair);
+            using (StreamWriter writer = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read)))
+            {
+                writer.Write("abcde");
+                writer.Flush();
+                Sync(pair);
+            }
             Assert.Equal("XXXXXXXXXXabcde", File.ReadAllText(ServerFile("tally.log")));
 
             Write(file, "xyz", 0);
@@ -128,9 +134,13 @@ namespace TallySync.Tests
             notDue.LastSync = DateTime.Now.AddMinutes(-1);
             Pair unknown = NewPair("mirror");
             unknown.Id = "pair2";
-            String log = Sync(notDue, unknown);
+            Pair noUploadFolder = Folders.NewPair("pair3", "localhost:" + server.Port, "upload", Path.Combine(folder, "missing"), remote);
+            Pair noAppendFolder = Folders.NewPair("pair4", "localhost:" + server.Port, "append", Path.Combine(folder, "missing"), remote);
+            String log = Sync(notDue, unknown, noUploadFolder, noAppendFolder);
 
             Assert.Contains("ERROR Program: Pair pair2: unknown method mirror", log);
+            Assert.Contains("DEBUG Uploader: Could not find a part of the path", log);
+            Assert.Contains("DEBUG Appender: Could not find a part of the path", log);
             Assert.False(File.Exists(ServerFile("a.txt")));
             using (StreamReader sr = new StreamReader(Path.Combine(folder, "config.xml")))
             {

@@ -14,7 +14,7 @@ namespace TallySync
         private static string initVector = "IV_PLACEHOLDER16";
         private static int passwordIterations = 2;
 
-        public static String DeEncyptPassword(String cipherText)
+        public static String DecryptPassword(String cipherText)
         {
             String plainText="";
             try
@@ -49,7 +49,7 @@ namespace TallySync
         }
 
 
-        public static String EncyptPassword(String plainText)
+        public static String EncryptPassword(String plainText)
         {
             String cipherText = "";
             try

@@ -25,7 +25,7 @@ namespace TallySync
         {
             if (args.Length > 1 && args[0] == "-encrypt")
             {
-                Console.WriteLine(Encrypt.EncyptPassword(args[1]));
+                Console.WriteLine(Encrypt.EncryptPassword(args[1]));
                 return;
             }
             bool clearTraffic = args.Length > 0 && args[0] == "-cleartraffic";
@@ -75,7 +75,7 @@ namespace TallySync
                 settings.Host = pair.Host;
                 settings.WebService = pair.Service;
                 settings.Login = pair.Login;
-                settings.Password = Encrypt.DeEncyptPassword(pair.Password);
+                settings.Password = Encrypt.DecryptPassword(pair.Password);
                 settings.LocalPath = download ? pair.Destination : pair.Source;
                 settings.RemotePath = download ? pair.Source : pair.Destination;
                 settings.LocalDataPath = Path.Combine(Path.GetDirectoryName(configFile), pair.Id) + Path.DirectorySeparatorChar;

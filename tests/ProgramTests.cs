@@ -120,7 +120,7 @@ namespace TallySync.Tests
         {
             Write(Path.Combine(local, "a.txt"), "alpha", -1);
             Pair pair = NewPair("upload");
-            pair.Password = Encrypt.EncyptPassword("wrong");
+            pair.Password = Encrypt.EncryptPassword("wrong");
             Assert.Contains("ERROR pair1: upload failed with code 401", Sync(pair));
             Assert.False(File.Exists(ServerFile("a.txt")));
         }
@@ -163,7 +163,7 @@ namespace TallySync.Tests
             {
                 Console.SetOut(console);
             }
-            Assert.Equal("pass word", Encrypt.DeEncyptPassword(output.ToString().Trim()));
+            Assert.Equal("pass word", Encrypt.DecryptPassword(output.ToString().Trim()));
         }
 
         [Fact]

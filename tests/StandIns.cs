@@ -93,7 +93,7 @@ namespace TallySync.Tests
         public static Pair NewPair(String id, String host, String method, String source, String destination)
         {
             return new Pair { Id = id, Host = host, Service = "/sync/dn.php", Method = method, Source = source, Destination = destination,
-                Login = WebServiceStandIn.Login, Password = Encrypt.EncyptPassword(WebServiceStandIn.Password) };
+                Login = WebServiceStandIn.Login, Password = Encrypt.EncryptPassword(WebServiceStandIn.Password) };
         }
     }
 }

@@ -13,7 +13,7 @@ namespace TallySync
 		private Thread _workThread;
 		private SyncStruct config;
 		private ConnectionManager _connection;
-        private int _myscannerError;
+        private int _httpErrorCode;
 		public Appender(SyncStruct c)
 		{
 			_workThread=null;
@@ -23,7 +23,7 @@ namespace TallySync
         //-------------------------------------------------------------
         public Int32 Run()
         {
-            _myscannerError = 0;
+            _httpErrorCode = 0;
             try
             {
                 _workThread = new Thread(new ThreadStart(DoAppend));
@@ -36,7 +36,7 @@ namespace TallySync
                 EventLog.Log(LogLevel.DEBUG, LogMessageOwner, ex.Message);
                 _workThread.Abort();
             }
-            return _myscannerError;
+            return _httpErrorCode;
         }
         //-------------------------------------------------------------
         public void Kill()
@@ -128,13 +128,13 @@ namespace TallySync
 			catch (Exception ex)
 			{
                 if (ex.Message.Contains("(401) Unauthorized"))
-                    _myscannerError = 401;
+                    _httpErrorCode = 401;
                 else if (ex.Message.Contains("(500) Internal Server Error"))
-                    _myscannerError = 500;
+                    _httpErrorCode = 500;
                 else if (ex.Message.Contains("(403) Forbidden"))
-                    _myscannerError = 403;
+                    _httpErrorCode = 403;
                 else if (ex.Message.Contains("(503)"))
-                    _myscannerError = 503;
+                    _httpErrorCode = 503;
 
                 EventLog.UpdateStatus(AppEvent.SYNC_FAIL, string.Format("FAIL {0}",ex.Message),true);
                 EventLog.Log(LogLevel.DEBUG, LogMessageOwner, ex.Message);

@@ -12,7 +12,7 @@ namespace TallySync
 		private SyncStruct config;
 		private ConnectionManager _connection;
 		private bool _updateLastSync;
-        private int _myscannerError;
+        private int _httpErrorCode;
 
         //------------------------------------------------------------
         public Downloader(SyncStruct c)
@@ -25,7 +25,7 @@ namespace TallySync
         //-------------------------------------------------------------
         public Int32 Run()
         {
-            _myscannerError = 0;
+            _httpErrorCode = 0;
             try
             {
                 _updateLastSync = false;
@@ -39,7 +39,7 @@ namespace TallySync
                 EventLog.Log(LogLevel.DEBUG, LogMessageOwner, ex.Message);
                 _workThread.Abort();
             }
-            return _myscannerError;
+            return _httpErrorCode;
         }
         //------------------------------------------------------------
 		public bool UpdateLastSync
@@ -112,13 +112,13 @@ namespace TallySync
 			catch (Exception ex)
 			{
 			    if (ex.Message.Contains("(401) Unauthorized"))
-                    _myscannerError = 401;
+                    _httpErrorCode = 401;
 			    else if (ex.Message.Contains("(500) Internal Server Error"))
-                    _myscannerError = 500;
+                    _httpErrorCode = 500;
 			    else if (ex.Message.Contains("(403) Forbidden"))
-                    _myscannerError = 403;
+                    _httpErrorCode = 403;
 			    else if (ex.Message.Contains("(503)"))
-                    _myscannerError = 503;
+                    _httpErrorCode = 503;
 
 			    EventLog.UpdateStatus(AppEvent.SYNC_FAIL, String.Format("{0}, DOWNLOAD, {1}, {2}",DateTime.Now.ToString(),config.Id,ex.Message),true);
 			    EventLog.Log(LogLevel.DEBUG, LogMessageOwner, ex.Message);

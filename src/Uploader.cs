@@ -14,7 +14,7 @@ internal class Uploader{
 	
 	SyncStruct config;
 	ConnectionManager _connection = null;
-	int _myscannerError = 0;
+	int _httpErrorCode = 0;
 	
 	public Uploader(SyncStruct c)
 	{
@@ -26,7 +26,7 @@ internal class Uploader{
 	/// last exception message.
 	/// </summary>
 	public int Run() {
-		_myscannerError = 0;
+		_httpErrorCode = 0;
 		try{
 		_workThread = new Thread(new ThreadStart(this.DoUpload));
 		_workThread.Name = "Uploader Thread";
@@ -36,7 +36,7 @@ internal class Uploader{
 		   EventLog.Log(LogLevel.DEBUG, LogMessageOwner, e.Message);
 		   _workThread.Abort();	   
 		}
-		return _myscannerError;
+		return _httpErrorCode;
 	}
 	
 	public void Kill() {
@@ -132,13 +132,13 @@ internal class Uploader{
 	   	} catch (Exception err){
 	   	   // Only the first matching status text is mapped; other failures leave the code at 0.
 	   	   if (err.Message.Contains("(401) Unauthorized")) {
-	   	       _myscannerError = 401;
+	   	       _httpErrorCode = 401;
 	   	   } else if (err.Message.Contains("(500) Internal Server Error")) {
-	   	       _myscannerError = 500;
+	   	       _httpErrorCode = 500;
 	   	   } else if (err.Message.Contains("(403) Forbidden")) {
-	   	       _myscannerError = 403;
+	   	       _httpErrorCode = 403;
 	   	   } else if (err.Message.Contains("(503)")) {
-	   	       _myscannerError = 503;
+	   	       _httpErrorCode = 503;
 	   	   }
 			EventLog.UpdateStatus(AppEvent.SYNC_FAIL, string.Format("FAIL {0}", err.Message), true);
 	     	EventLog.Log(LogLevel.DEBUG, LogMessageOwner, err.Message );

@@ -49,7 +49,7 @@ internal class Uploader{
 	/// handled in the order DateComparer gives.
 	/// </summary>
 	void DoUpload() {
-		IComparer dateSortr = new DateComparer();
+		IComparer dateSorter = new DateComparer();
 		DirectoryInfo d = new DirectoryInfo(config.LocalPath);
         // The data folder must exist before any .tlt file is read or written; if it cannot be
         // created, nothing is uploaded.
@@ -64,7 +64,7 @@ internal class Uploader{
         }
         try {
         FileSystemInfo[] files = d.GetFileSystemInfos();
-        Array.Sort( files, dateSortr );
+        Array.Sort( files, dateSorter );
         
         _connection = new ConnectionManager(config);
 		for (int i = 0; i < files.Length; i++) {

@@ -73,18 +73,18 @@ namespace TallySync
 			        if ((files[i].Attributes & FileAttributes.Directory) != FileAttributes.Directory)
 			        {
 			            long LocalFileSize=(new FileInfo(files[i].FullName)).Length;
-			            long _serverByteCount=GetTLS(files[i].FullName); 
-			            if (LocalFileSize > _serverByteCount) // the file has changed, so append the new stuff
+			            long serverByteCount=GetTLS(files[i].FullName); 
+			            if (LocalFileSize > serverByteCount) // the file has changed, so append the new stuff
 			            {
                             EventLog.Log(LogLevel.DEBUG, LogMessageOwner,Path.GetFileName(files[i].FullName));
 			            }
-			            else if (LocalFileSize < _serverByteCount)
+			            else if (LocalFileSize < serverByteCount)
 			            {
 			                EventLog.UpdateStatus(AppEvent.START_SYNC, string.Format("{0},APPEND,{1},{2} is smaller than recorded size, resetting TLS",DateTime.Now.ToString(),config.Id,Path.GetFileName(files[i].FullName)),true);
                             EventLog.Log(LogLevel.DEBUG, LogMessageOwner, Path.GetFileName(files[i].FullName) + " is smaller than the recorded size, resetting TLS file to zero.");
-                            _serverByteCount = CreateTLS(config.LocalDataPath + Path.GetFileName(files[i].FullName) + ".tls");
+                            serverByteCount = CreateTLS(config.LocalDataPath + Path.GetFileName(files[i].FullName) + ".tls");
 			            }
-			            if (LocalFileSize > _serverByteCount)
+			            if (LocalFileSize > serverByteCount)
 			            {
                             EventLog.Log(LogLevel.DEBUG, config.Id,string.Format("Appending {0}", Path.GetFileName(files[i].FullName)));
 			                EventLog.UpdateStatus(AppEvent.START_SYNC, string.Format("{0},APPEND,{1},{2},",DateTime.Now.ToString(),config.Id,Path.GetFileName(files[i].FullName)),false);
@@ -94,12 +94,12 @@ namespace TallySync
 			                }
 			                if (_connection.Connected)
 			                {
-			                    if (SendBytesToServer(files[i].FullName, _serverByteCount, LocalFileSize))
+			                    if (SendBytesToServer(files[i].FullName, serverByteCount, LocalFileSize))
 			                    {
 			                        SetTLS(files[i].FullName, LocalFileSize);
 			                        EventLog.UpdateStatus(AppEvent.SYNC_SUCCESS, "SUCCESS",true);
                                     EventLog.Log(LogLevel.DEBUG, config.Id, string.Format("Success Appending {0}", Path.GetFileName(files[i].FullName)));
-                                    EventLog.Log(LogLevel.DEBUG, LogMessageOwner, string.Format("Updated TLS for {0} from {1} to {2}",files[i].FullName,_serverByteCount,LocalFileSize));
+                                    EventLog.Log(LogLevel.DEBUG, LogMessageOwner, string.Format("Updated TLS for {0} from {1} to {2}",files[i].FullName,serverByteCount,LocalFileSize));
 			                    }
 			                    else
 			                    {

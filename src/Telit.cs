@@ -435,7 +435,6 @@ namespace TallySync
                     EventLog.Log(LogLevel.DEBUG, "Telit.cs", "+++");
                     try
                     {
-                        buffer = "";
                         buffer = GetResponse();
                         if (buffer == "NO CARRIER")
                         {
@@ -561,7 +560,6 @@ namespace TallySync
                     EventLog.Log(LogLevel.DEBUG, "Telit.cs", "+++");
                     try
                     {
-                        buffer = "";
                         buffer = GetResponse();
                         if (buffer == "NO CARRIER")
                         {
@@ -688,7 +686,6 @@ namespace TallySync
                     EventLog.Log(LogLevel.DEBUG, "Telit.cs", "+++");
                     try
                     {
-                        buffer = "";
                         buffer = GetResponse();
                         if (buffer == "NO CARRIER")
                         {
@@ -770,7 +767,6 @@ namespace TallySync
                         { 
                             int contentLength = 0;
                             int read = 0;
-                            int startPtr = 0;
 
                             port.ReadTimeout = sessionTimeout;
 
@@ -829,7 +825,6 @@ namespace TallySync
                     EventLog.Log(LogLevel.DEBUG, "Telit.cs", "+++");
                     try
                     {
-                        buffer = "";
                         buffer = GetResponse();
                         if (buffer == "NO CARRIER")
                         {
@@ -859,7 +854,7 @@ namespace TallySync
         private static bool CheckFor(string checkString)
         {
             string sValue = GetResponse();
-            return (sValue == checkString) ? true : false;
+            return sValue == checkString;
         }
         
 
@@ -929,7 +924,7 @@ namespace TallySync
                 }
                 else if (signalCount == 31)
                 {
-                    response = String.Format("Signal is -51dBm - 100%");
+                    response = "Signal is -51dBm - 100%";
                 }
                 else
                 {
